@@ -64,14 +64,14 @@ namespace LorriTo
         {
             try
             {
-                // Trailing backslashes are trimmed so "C:\A\" and "C:\A" compare equal.
-                string y = Path.GetFullPath(yol).TrimEnd('\\');
-                string p = Path.GetFullPath(papka).TrimEnd('\\');
-                // The "\\" suffix stops a sibling such as "C:\AppX" counting as inside "C:\App".
+                // Trailing separators are trimmed so "C:\A\" and "C:\A" compare equal.
+                string y = Path.GetFullPath(yol).TrimEnd(Path.DirectorySeparatorChar);
+                string p = Path.GetFullPath(papka).TrimEnd(Path.DirectorySeparatorChar);
+                // The separator suffix stops a sibling such as "C:\AppX" counting as inside "C:\App".
                 // An invalid path, or "" from an unreadable shortcut, throws in GetFullPath and
                 // yields false.
                 return y.Equals(p, StringComparison.OrdinalIgnoreCase)
-                    || y.StartsWith(p + "\\", StringComparison.OrdinalIgnoreCase);
+                    || y.StartsWith(p + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
             }
             catch { return false; }
         }
